@@ -4,15 +4,17 @@ using Avalonia.Markup.Xaml;
 
 namespace Velretix.App;
 
-public class App : Application
+public partial class App : Application
 {
     public override void Initialize()
     {
+        // Loads App.axaml, which applies the Fluent theme in its light variant.
         AvaloniaXamlLoader.Load(this);
     }
 
     public override void OnFrameworkInitializationCompleted()
     {
+        // Only the classic desktop lifetime has a main window; other lifetimes get none.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow();

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Velretix.Core;
+using Geometry = Velretix.Core.Geometry;
 
 namespace Velretix.App
 {

@@ -687,7 +687,8 @@ namespace Velretix.Core
             myString = myString.Replace("REPLACE_IMAGES_DEF_REACTOR", "");
             myString = myString.Replace("REPLACE_DICTIONARY_AND_RASTERVARIABLES", "");
             myString = myString.Replace("REPLACE_IMAGEDEF", "");
-            return myString;
+            handle++;
+            return myString.Replace("REPLACE_HAND_SEED", handle.ToString("X"));
         }
 
         // ----------------------------------------------------------------
