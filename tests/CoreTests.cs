@@ -121,7 +121,7 @@ public class CoreTests
     public void ExportWritesACompleteDxfWithLayersBlocksAndUniqueHandles()
     {
         var sets = ReadAndTrace(File.ReadAllLines(RoomFile));
-        var ui = new DxfExportSettings { ShowCorrected = true, ShowTraced = true, ShowNotes = true, ShowScannerPos = true, ShowMedia = true, MediaBasePath = Path.GetTempPath() };
+        var ui = new DxfExportSettings { ShowCorrected = true, ShowTraced = true, ShowNotes = true, ShowScannerPos = true, ShowMedia = true, MediaBasePath = Directory.CreateTempSubdirectory().FullName };
 
         var dxf = Dxf2007.GenerateDXF2007(0, 6000, 0, 4000, sets, ui, Polylines);
 
