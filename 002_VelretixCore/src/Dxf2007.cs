@@ -44,13 +44,13 @@ namespace Velretix.Core
         public static byte DXFDecimalPlaces = 1;
 
         /// <summary>Round to decimal places, coerce -0 to 0 and format invariant.
-        /// When decim defaults (10) it uses AppRuntimeState.DecimalPlaces.</summary>
+        /// When decim defaults (10) it uses DXFDecimalPlaces, the places of the export unit.</summary>
         public static string MyCstr(double value1, int decim = 10)
         {
-            // Any decim other than 10 overrides the app setting, so an explicit 10 cannot be
-            // requested and always falls back to AppRuntimeState.DecimalPlaces; Math.Round throws
+            // Any decim other than 10 overrides the export setting, so an explicit 10 cannot be
+            // requested and always falls back to DXFDecimalPlaces; Math.Round throws
             // ArgumentOutOfRangeException for a digit count outside 0 to 15.
-            int nDecimal = AppRuntimeState.DecimalPlaces;
+            int nDecimal = DXFDecimalPlaces;
             if (decim != 10) nDecimal = decim;
             // Math.Round with no mode rounds midpoints to even, so 2.25 with one decimal gives
             // 2.2, not 2.3.
@@ -1111,7 +1111,7 @@ namespace Velretix.Core
             {
                 myString += "10" + NL;
                 // Each vertex is negated, scaled and rounded by MyCstr; X 1234.56 in cm becomes
-                // -123.456 and prints as -123.46 with two app decimal places.
+                // -123.456 and prints as -123.46 with two decimal places.
                 myString += MyCstr(-p[i].X * DXFUnitsDivision) + NL;
                 myString += "20" + NL;
                 myString += MyCstr(-p[i].Y * DXFUnitsDivision) + NL;
