@@ -29,6 +29,8 @@ public class WindowTests
         var w = new MainWindow();
         w.Show();
         Assert.True(w.OpenTxt(path ?? CoreTests.RoomFile));
+        // The file was opened before the first layout: fit the drawing to the laid-out canvas.
+        Canvas(w).ZoomAll();
         return w;
     }
 

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         }
         canvas.ForcePointsVisible = () => Ctl<CheckBox>("Chk3").IsChecked = true;
 
-        Ctl<Button>("BtnApply").Click += (_, _) => Recompute();
+        Ctl<Button>("BtnApply").Click += (_, _) => { if (sets != null) PushUndo(); Recompute(); };
         Ctl<Button>("BtnRotM90").Click += (_, _) => RotateSelected(-90);
         Ctl<Button>("BtnRotP90").Click += (_, _) => RotateSelected(90);
         foreach (var u in new[] { "Mm", "Cm", "M", "Inch" })
@@ -107,13 +107,13 @@ public partial class MainWindow : Window
         canvas.PropertiesChanged = s => Ctl<TextBox>("TxtProps").Text = s;
         canvas.SelectionChanged = n => Status($"{n} points selected");
         canvas.ImageShownChanged = p => Status(p);
-        canvas.ImageHoverAllowed = () => true;
         canvas.SetSelectedChanged = s =>
         {
             (canvas.SelectedSetIndices ??= new HashSet<int>()).Clear();
             if (s > 0) { canvas.SelectedSetIndices.Add(s); lastScan = s; }
             MarkScanRows();
         };
+        InitEditing();
         SetUnits("mm");
         FillRecentMenu();
     }
@@ -172,6 +172,7 @@ public partial class MainWindow : Window
         if (append && sets != null)
         {
             ScanPipeline.ApplyUnits(units);
+            PushUndo();
             // Imported scans are numbered on after the open ones.
             for (int i = 1; i < read.Length; i++) read[i].name = "Scan " + (sets.Length - 1 + i);
             read = sets.Concat(read.Skip(1)).ToArray();
@@ -181,12 +182,18 @@ public partial class MainWindow : Window
         {
             txtPath = path;
             canvas.Thumbs = new();
+            canvas.ManualDims = Array.Empty<StDimension>();
+            canvas.ManualAngleDims = Array.Empty<StAngleDimension>();
+            Ctl<Panel>("MovePerpPanel").IsVisible = false;
+            Ctl<Button>("BtnLineX").IsEnabled = Ctl<Button>("BtnLineY").IsEnabled = false;
+            ClearUndo();
         }
         sets = read;
         vertical = vert;
         canvas.Sets = sets;
         canvas.SelectedSetIndex = -1;
         canvas.SelectedSetIndices?.Clear();
+        EndTool();
         if (append) Recompute();
         else SetUnits(fileUnits);
         LoadThumbs(Path.GetDirectoryName(path));
@@ -231,7 +238,8 @@ public partial class MainWindow : Window
     /// <summary>Turns the selected scans about their scanner positions and recomputes them.</summary>
     void RotateSelected(float degrees)
     {
-        if (sets == null) return;
+        if (sets == null || !SelectedScans().Any()) return;
+        PushUndo();
         foreach (var i in SelectedScans()) sets[i].th += degrees;
         Recompute();
     }
@@ -242,6 +250,7 @@ public partial class MainWindow : Window
         ScanPipeline.ApplyUnits(u);
         Ctl<TextBlock>("LblUnits").Text = "Units : " + u;
         Mark(Ctl<MenuItem>("MnuUnits"), u);
+        RelabelManualDims();
         Recompute();
     }
 

@@ -20,5 +20,20 @@ namespace Velretix.Core
         public StDimension[]? DimR, DimC;
         public StAngleDimension[]? angR, angC;
         public int colorPoints, colorLines;
+
+        /// <summary>A copy whose arrays can change without touching this set (an undo step).</summary>
+        public SetsOfData Clone()
+        {
+            var c = this;
+            c.R = (ScannerReading[])R?.Clone()!;
+            c.notes = (STNotes[]?)notes?.Clone();
+            c.pr = (MyPoint[]?)pr?.Clone();
+            c.pc = (MyPoint[]?)pc?.Clone();
+            c.trpr = (MyPoint[]?)trpr?.Clone();
+            c.trpc = (MyPoint[]?)trpc?.Clone();
+            c.LinesR = (MyLine[]?)LinesR?.Clone();
+            c.LinesC = (MyLine[]?)LinesC?.Clone();
+            return c;
+        }
     }
 }
