@@ -56,7 +56,7 @@ public class WindowTests
         Assert.False(Ctl<Border>(w, "HelpOverlay").IsVisible);
         Assert.Equal("Units : cm", Ctl<TextBlock>(w, "LblUnits").Text);
         Assert.StartsWith("room.txt: 2 scans", Status(w));
-        Assert.Equal(CoreTests.RoomFile, Ctl<MenuItem>(w, "MnuRecent").Items.OfType<MenuItem>().Single().Header);
+        Assert.Equal(CoreTests.RoomFile, Ctl<MenuItem>(w, "MnuRecent").Items.OfType<MenuItem>().First().Header);
     }
 
     [AvaloniaFact]
@@ -91,7 +91,7 @@ public class WindowTests
 
         File.Delete(copy);
         w.OpenRecent(copy);
-        Assert.Single(Ctl<MenuItem>(w, "MnuRecent").Items);
+        Assert.DoesNotContain(Ctl<MenuItem>(w, "MnuRecent").Items.OfType<MenuItem>(), i => (string)i.Header! == copy);
         Assert.Contains("no longer exists", Status(w));
     }
 

@@ -25,15 +25,24 @@ public class AppUpdateInfo
 
 public static class UpdateService
 {
-    public const string VersionUrl = "https://downloads.example/update/versionReleaseMac.txt";
+    /// <summary>The version that IsNewer compares with, shown in About.</summary>
+    public const string CurrentVersion = "25.4.39";
+
+    /// <summary>The update host; VELRETIX_UPDATE_BASE points it elsewhere (the stand-in in stubs/).</summary>
+    public static string BaseUrl => Environment.GetEnvironmentVariable("VELRETIX_UPDATE_BASE") ?? "https://downloads.example";
+
+    public static string VersionUrl => BaseUrl + "/update/versionReleaseMac.txt";
 
     public static string DownloadUrl =>
         RuntimeInformation.ProcessArchitecture == Architecture.X64
-            ? "https://downloads.example/update/ralleRioEditor-x64.dmg"
-            : "https://downloads.example/update/ralleRioEditor.dmg";
+            ? BaseUrl + "/update/ralleRioEditor-x64.dmg"
+            : BaseUrl + "/update/ralleRioEditor.dmg";
 
+    /// <summary>The quiet check at start, at most once a day; only a newer version opens a dialog.</summary>
     public static void CheckForUpdatesIfSupported()
     {
+        if ((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow is MainWindow w)
+            w.CheckForUpdatesAtStart();
     }
 
     public static async Task<AppUpdateInfo> FetchAsync(int timeoutSeconds = 15)
@@ -69,7 +78,7 @@ public static class UpdateService
 
     public static bool IsNewer(AppUpdateInfo info)
     {
-        return info?.Version != null && info.Version > Version.Parse("25.4.39");
+        return info?.Version != null && info.Version > Version.Parse(CurrentVersion);
     }
 
     public static async Task<string> DownloadDmgAsync(IProgress<double> progress)

@@ -116,6 +116,7 @@ public partial class MainWindow : Window
         InitEditing();
         SetUnits("mm");
         FillRecentMenu();
+        InitProject();
     }
 
     T Ctl<T>(string name) where T : Control => this.FindControl<T>(name);
@@ -181,6 +182,8 @@ public partial class MainWindow : Window
         else
         {
             txtPath = path;
+            mediaDir = Path.GetDirectoryName(path);
+            projectPath = null;
             canvas.Thumbs = new();
             canvas.ManualDims = Array.Empty<StDimension>();
             canvas.ManualAngleDims = Array.Empty<StAngleDimension>();
@@ -316,6 +319,7 @@ public partial class MainWindow : Window
         recentFiles.Insert(0, path);
         if (recentFiles.Count > 10) recentFiles.RemoveAt(10);
         FillRecentMenu();
+        UpdateSettings(s => s.RecentFiles = recentFiles.ToList());
     }
 
     void FillRecentMenu()
@@ -337,6 +341,7 @@ public partial class MainWindow : Window
         if (File.Exists(path)) { OpenTxt(path); return; }
         recentFiles.Remove(path);
         FillRecentMenu();
+        UpdateSettings(s => s.RecentFiles = recentFiles.ToList());
         Status($"{path} no longer exists and was removed from Recent Files.");
     }
 
@@ -355,7 +360,7 @@ public partial class MainWindow : Window
             ShowRaw = Box("Chk1"), ShowCorrected = Box("Chk2"), ShowSignal = Box("Chk4"), ShowTraced = Box("Chk5"),
             ShowScannerPos = Box("Chk7"), ShowNotes = Box("Chk8"), ShowMedia = Box("Chk9"),
             AppUnitsDivision = AppRuntimeState.gbUnitsDivision, AppDecimalPlaces = (byte)AppRuntimeState.DecimalPlaces,
-            AppUnits = units, MediaBasePath = Path.GetDirectoryName(txtPath) ?? "",
+            AppUnits = units, MediaBasePath = mediaDir ?? "",
         };
         File.WriteAllText(path, Dxf2007.GenerateDXF2007(xmin, xmax, ymin, ymax, visible, ui));
         Status($"{visible.Length - 1} scans exported to {path}");
