@@ -60,19 +60,42 @@ public class ProjectTests
         Ctl<CheckBox>(w, "Chk4").IsChecked = false;
         Click(w, "MnuUnitMm");
 
-        Click(w, "MnuLoadSettings");
-        Assert.True(Ctl<CheckBox>(w, "Chk4").IsChecked);
-        Assert.Equal("Units : inch", Ctl<TextBlock>(w, "LblUnits").Text);
+        try
+        {
+            Click(w, "MnuLoadSettings");
+            Assert.True(Ctl<CheckBox>(w, "Chk4").IsChecked);
+            Assert.Equal("Μονάδες : inch", Ctl<TextBlock>(w, "LblUnits").Text);
 
-        var again = new MainWindow();
-        Assert.Equal(40m, Ctl<NumericUpDown>(again, "NumTraceDist").Value);
-        Assert.Equal(2, Canvas(again).ScrollMode);
-        Assert.True(Ctl<MenuItem>(again, "MnuScrollPad").IsChecked);
-        Assert.True(Ctl<MenuItem>(again, "MnuLangEl").IsChecked);
-        Click(again, "MnuLangEn");
-        Click(again, "MnuUnitMm");
-        Click(again, "MnuScrollAuto");
-        Click(again, "MnuSaveSettings");
+            var again = new MainWindow();
+            Assert.Equal(40m, Ctl<NumericUpDown>(again, "NumTraceDist").Value);
+            Assert.Equal(2, Canvas(again).ScrollMode);
+            Assert.True(Ctl<MenuItem>(again, "MnuScrollPad").IsChecked);
+            Assert.True(Ctl<MenuItem>(again, "MnuLangEl").IsChecked);
+        }
+        finally { File.Delete(Path.Combine(MainWindow.SettingsFolder, "settings.json")); }
+    }
+
+    [AvaloniaFact]
+    public void LanguageSwitchesMenusSidebarStartPageAndMessages()
+    {
+        var w = Open();
+        var english = Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text;
+        Click(w, "MnuLangEl");
+        Assert.Equal("_Αρχείο", Ctl<MenuItem>(w, "MnuFileRoot").Header);
+        Assert.Equal("Ακατέργαστες τιμές", Ctl<CheckBox>(w, "Chk1").Content);
+        Assert.Equal("Ορατότητα", Ctl<Expander>(w, "ExpVisibility").Header);
+        Assert.Equal("Απόκρυψη", ((MenuItem)w.setMenu.Items[0]!).Header);
+        Assert.NotEqual(english, Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text);
+        Assert.Equal("Scan 1", ((TextBlock)((DockPanel)Ctl<StackPanel>(w, "ScanList").Children[0]).Children[1]).Text);
+        Canvas(w).SelectionChanged(3);
+        Assert.Equal("3 σημεία επιλεγμένα", Ctl<TextBlock>(w, "TxtStatus").Text);
+
+        Click(w, "MnuLangDe");
+        Assert.Equal("_Datei", Ctl<MenuItem>(w, "MnuFileRoot").Header);
+        Assert.Equal("Einheiten : cm", Ctl<TextBlock>(w, "LblUnits").Text);
+        Click(w, "MnuLangEn");
+        Assert.Equal("_File", Ctl<MenuItem>(w, "MnuFileRoot").Header);
+        Assert.Equal(english, Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text);
     }
 
     [AvaloniaFact]

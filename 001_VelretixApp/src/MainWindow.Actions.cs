@@ -26,18 +26,6 @@ public partial class MainWindow : Window
     public static string SettingsFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "2DScannerEditor");
 
-    const string StartHelp =
-        "2dScanner opens the session TXT files of the 2D laser scanner and draws every scan with the " +
-        "wall lines traced through its points.\n\n" +
-        "Open a file: File > Open TXT (File > Import TXT adds its scans to the open ones).\n\n" +
-        "Mouse: the wheel zooms (a trackpad pans and pinches), the middle button or Alt + left drag pans, " +
-        "a left drag zooms to a box, a double click shows everything. A left click selects a scan, a right " +
-        "drag selects points (with Shift deselects), a right click on a selected scan opens its menu.\n\n" +
-        "Keys: Delete removes the selected points or scan, T (or a single middle click) opens the tools, " +
-        "Escape or Enter ends a tool and clears the selection.\n\n" +
-        "The sidebar sets what is shown, the filters and trace distance (Apply), turns scans by 90 degrees " +
-        "and lists the scans. File > Export Visible to DXF writes what is shown.";
-
     // The Visibility boxes and the canvas flag each one sets.
     static readonly (string box, Action<ScanCanvas, bool> set)[] VisibilityBoxes =
     {
@@ -67,8 +55,7 @@ public partial class MainWindow : Window
         InitializeComponent(null, this);
         canvas = Ctl<ScanCanvas>("Canvas");
 
-        Ctl<SelectableTextBlock>("TxtStartHelp").Text = StartHelp;
-        Ctl<Button>("BtnHelpClose").Click += (_, _) => Ctl<Border>("HelpOverlay").IsVisible = false;
+                Ctl<Button>("BtnHelpClose").Click += (_, _) => Ctl<Border>("HelpOverlay").IsVisible = false;
         Ctl<MenuItem>("MnuStartHelp").Click += (_, _) => Ctl<Border>("HelpOverlay").IsVisible = true;
 
         Ctl<MenuItem>("MnuOpen").Click += async (_, _) => { if (await PickTxt("Open TXT") is { } p) OpenTxt(p); };
@@ -105,7 +92,7 @@ public partial class MainWindow : Window
         canvas.PositionChanged = (x, y) => Ctl<TextBlock>("TxtCoords").Text =
             $"X: {InUnits(x)}  Y: {InUnits(y)} {units}";
         canvas.PropertiesChanged = s => Ctl<TextBox>("TxtProps").Text = s;
-        canvas.SelectionChanged = n => Status($"{n} points selected");
+        canvas.SelectionChanged = n => Status(T("{0} points selected", n));
         canvas.ImageShownChanged = p => Status(p);
         canvas.SetSelectedChanged = s =>
         {
@@ -166,7 +153,7 @@ public partial class MainWindow : Window
         catch (Exception)
         {
             ScanPipeline.ApplyUnits(units);
-            Status($"{Path.GetFileName(path)} is not a scanner session file.");
+            Status(T("{0} is not a scanner session file.", Path.GetFileName(path)));
             return false;
         }
         string fileUnits = UnitNames.GetValueOrDefault(AppRuntimeState.gbUnitsDivision, "mm");
@@ -205,7 +192,7 @@ public partial class MainWindow : Window
         Ctl<MenuItem>("MnuExportDxf").IsEnabled = true;
         Ctl<Border>("HelpOverlay").IsVisible = false;
         AddRecent(path);
-        Status($"{Path.GetFileName(path)}: {read.Length - 1} scans, {sets.Skip(1).Sum(s => s.pc?.Length ?? 0)} points");
+        Status(T("{0}: {1} scans, {2} points", Path.GetFileName(path), read.Length - 1, sets.Skip(1).Sum(s => s.pc?.Length ?? 0)));
         return true;
     }
 
@@ -251,7 +238,7 @@ public partial class MainWindow : Window
     {
         units = u;
         ScanPipeline.ApplyUnits(u);
-        Ctl<TextBlock>("LblUnits").Text = "Units : " + u;
+        Ctl<TextBlock>("LblUnits").Text = T("Units") + " : " + u;
         Mark(Ctl<MenuItem>("MnuUnits"), u);
         RelabelManualDims();
         Recompute();
@@ -342,7 +329,7 @@ public partial class MainWindow : Window
         recentFiles.Remove(path);
         FillRecentMenu();
         UpdateSettings(s => s.RecentFiles = recentFiles.ToList());
-        Status($"{path} no longer exists and was removed from Recent Files.");
+        Status(T("{0} no longer exists and was removed from Recent Files.", path));
     }
 
     /// <summary>Writes the visible scans to a DXF file with the current DXF settings.</summary>
@@ -350,7 +337,7 @@ public partial class MainWindow : Window
     {
         if (sets == null || !canvas.ComputeBounds(out var xmin, out var xmax, out var ymin, out var ymax))
         {
-            Status("Nothing visible to export.");
+            Status(T("Nothing visible to export."));
             return;
         }
         var visible = new[] { default(SetsOfData) }.Concat(sets.Skip(1).Where(s => s.visible)).ToArray();
@@ -363,7 +350,7 @@ public partial class MainWindow : Window
             AppUnits = units, MediaBasePath = mediaDir ?? "",
         };
         File.WriteAllText(path, Dxf2007.GenerateDXF2007(xmin, xmax, ymin, ymax, visible, ui));
-        Status($"{visible.Length - 1} scans exported to {path}");
+        Status(T("{0} scans exported to {1}", visible.Length - 1, path));
     }
 
     static readonly string[] DxfUnits = { "App", "mm", "cm", "m", "inch" };
@@ -383,22 +370,22 @@ public partial class MainWindow : Window
     async void ShowDxfSettings()
     {
         var o = Dxf2007.LoadDXFSettingsFromFile();
-        var traced = new CheckBox { Content = "Traced lines ByBlock", IsChecked = o.UseByBlockTraced };
-        var points = new CheckBox { Content = "Points ByBlock", IsChecked = o.UseByBlockPoints };
-        var signal = new CheckBox { Content = "Skip signal", IsChecked = o.SkipSignalExport };
+        var traced = new CheckBox { Content = T("Traced lines ByBlock"), IsChecked = o.UseByBlockTraced };
+        var points = new CheckBox { Content = T("Points ByBlock"), IsChecked = o.UseByBlockPoints };
+        var signal = new CheckBox { Content = T("Skip signal"), IsChecked = o.SkipSignalExport };
         var unit = new ComboBox { ItemsSource = DxfUnits, SelectedItem = DxfUnits.Contains(o.DefaultUnit) ? o.DefaultUnit : "mm", Width = 160 };
         var mode = new ComboBox { ItemsSource = PointModes, SelectedIndex = o.ExportPointsAs - 1, Width = 160 };
-        var ok = new Button { Content = "OK", IsDefault = true };
-        var cancel = new Button { Content = "Cancel", IsCancel = true };
+        var ok = new Button { Content = T("OK"), IsDefault = true };
+        var cancel = new Button { Content = T("Cancel"), IsCancel = true };
         var dlg = new Window
         {
-            Title = "DXF Settings", SizeToContent = SizeToContent.WidthAndHeight, CanResize = false,
+            Title = T("DXF Settings"), SizeToContent = SizeToContent.WidthAndHeight, CanResize = false,
             Content = new StackPanel
             {
                 Margin = new Avalonia.Thickness(16), Spacing = 8,
                 Children =
                 {
-                    traced, points, signal, new TextBlock { Text = "Unit" }, unit, new TextBlock { Text = "Points as" }, mode,
+                    traced, points, signal, new TextBlock { Text = T("Unit") }, unit, new TextBlock { Text = T("Points as") }, mode,
                     new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { ok, cancel } },
                 }
             }

@@ -40,20 +40,18 @@ public partial class MainWindow
         canvas.HoverWorld = (x, y) => { if (tool == Tool.SelectLine) { canvas.HighlightLine = NearestLine((float)x, (float)y); canvas.InvalidateVisual(); } };
         canvas.PointerReleased += (_, e) => { if (tool == Tool.Crop && canvas.HasCrop && e.InitialPressMouseButton == MouseButton.Left) ApplyCrop(); };
 
-        setMenu.ItemsSource = new object[]
+        var pointsColour = new MenuItem { Header = "Points Colour" };
+        var linesColour = new MenuItem { Header = "Lines Colour" };
+        foreach (var (name, argb) in Colours)
         {
-            Item("Hide", () => EditSelectedScans(i => sets[i].visible = false)),
-            Item("Delete", () => DeleteScans(SelectedScans().ToList())),
-            new MenuItem { Header = "Points Colour", ItemsSource = Colours.Select(c => Item(c.name, () => EditSelectedScans(i => sets[i].colorPoints = unchecked((int)c.argb)))).ToArray() },
-            new MenuItem { Header = "Lines Colour", ItemsSource = Colours.Select(c => Item(c.name, () => EditSelectedScans(i => sets[i].colorLines = unchecked((int)c.argb)))).ToArray() },
-        };
-        toolsMenu.ItemsSource = new object[]
-        {
-            Item("Select Line", () => StartTool(Tool.SelectLine)),
-            Item("Linear Dimension", () => StartTool(Tool.LinearDim)),
-            Item("Angle Dimension", () => StartTool(Tool.AngleDim)),
-            Item("Crop", () => StartTool(Tool.Crop)),
-        };
+            pointsColour.Items.Add(Item(name, () => EditSelectedScans(i => sets[i].colorPoints = unchecked((int)argb))));
+            linesColour.Items.Add(Item(name, () => EditSelectedScans(i => sets[i].colorLines = unchecked((int)argb))));
+        }
+        foreach (var item in new[] { Item("Hide", () => EditSelectedScans(i => sets[i].visible = false)), Item("Delete", () => DeleteScans(SelectedScans().ToList())), pointsColour, linesColour })
+            setMenu.Items.Add(item);
+        foreach (var item in new[] { Item("Select Line", () => StartTool(Tool.SelectLine)), Item("Linear Dimension", () => StartTool(Tool.LinearDim)),
+                                     Item("Angle Dimension", () => StartTool(Tool.AngleDim)), Item("Crop", () => StartTool(Tool.Crop)) })
+            toolsMenu.Items.Add(item);
         canvas.ShowSetContextMenu = _ => setMenu.Open(canvas);
         canvas.ShowToolsPopup = _ => toolsMenu.Open(canvas);
 
@@ -149,7 +147,7 @@ public partial class MainWindow
         if (canvas.CountSelected() == 0) { DeleteScans(SelectedScans().ToList()); return; }
         PushUndo();
         RemoveReadings((i, p) => p.selected);
-        Status("Selected points deleted.");
+        Status(T("Selected points deleted."));
     }
 
     // Removes from each scan's readings those whose corrected point matches.
@@ -175,7 +173,7 @@ public partial class MainWindow
         EndTool();
         Recompute();
         FillScanList();
-        Status($"{scans.Count} scans deleted.");
+        Status(T("{0} scans deleted.", scans.Count));
     }
 
     internal void StartTool(Tool t)
@@ -183,13 +181,13 @@ public partial class MainWindow
         EndTool();
         tool = t;
         canvas.CropMode = t == Tool.Crop;
-        Status(t switch
+        Status(T(t switch
         {
             Tool.SelectLine => "Click a traced line.",
             Tool.LinearDim => "Click the two ends of the dimension.",
             Tool.AngleDim => "Click the corner, then a point on each arm.",
             _ => "Drag the crop box.",
-        });
+        }));
     }
 
     /// <summary>Ends the tool under way and clears its highlight, markers and crop box.</summary>
@@ -268,7 +266,7 @@ public partial class MainWindow
         RemoveReadings((i, p) => sets[i].visible && (p.X < x1 || p.X > x2 || p.Y < y1 || p.Y > y2));
         tool = Tool.None;
         canvas.CropMode = false;
-        Status("Points outside the box removed.");
+        Status(T("Points outside the box removed."));
     }
 
     // The traced line of a visible scan nearest to (x, y), within 30 px; inset is its scan.

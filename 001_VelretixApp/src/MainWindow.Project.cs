@@ -5,7 +5,10 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
 using Avalonia.Layout;
+using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Velretix.Core;
 
@@ -40,7 +43,7 @@ public partial class MainWindow
             });
             if (files.Count > 0 && files[0].TryGetLocalPath() is { } p) LoadProject(p);
         };
-        Ctl<MenuItem>("MnuSaveSettings").Click += (_, _) => { WriteSettings(CurrentSettings()); Status("Settings saved to " + SettingsFile); };
+        Ctl<MenuItem>("MnuSaveSettings").Click += (_, _) => { WriteSettings(CurrentSettings()); Status(T("Settings saved to {0}", SettingsFile)); };
         Ctl<MenuItem>("MnuLoadSettings").Click += (_, _) => ApplySettings(ReadSettings());
         Ctl<MenuItem>("MnuOpenSettingsFolder").Click += async (_, _) =>
         {
@@ -57,7 +60,7 @@ public partial class MainWindow
         Ctl<MenuItem>("MnuHelpContents").Click += (_, _) => Open(UpdateService.BaseUrl + "/help/");
         Ctl<Button>("BtnHelpWeb").Click += (_, _) => Open(UpdateService.BaseUrl + "/help/");
         Ctl<Button>("BtnHelpYT").Click += (_, _) => Open(UpdateService.BaseUrl + "/youtube/");
-        Ctl<MenuItem>("MnuAbout").Click += (_, _) => Message("About", $"2dScanner\nVersion {UpdateService.CurrentVersion}");
+        Ctl<MenuItem>("MnuAbout").Click += (_, _) => Message(T("About"), $"2dScanner\nVersion {UpdateService.CurrentVersion}");
         Ctl<MenuItem>("MnuCheckUpdates").Click += async (_, _) => await CheckUpdates(false);
         foreach (var l in Languages)
         {
@@ -85,7 +88,7 @@ public partial class MainWindow
     /// <summary>Writes the scans, manual dimensions, view and note photos as a project file.</summary>
     public void SaveProject(string path)
     {
-        if (sets == null) { Status("Nothing to save."); return; }
+        if (sets == null) { Status(T("Nothing to save.")); return; }
         var images = new Dictionary<string, string>();
         foreach (var n in sets.Skip(1).Where(s => s.notes != null).SelectMany(s => s.notes))
         {
@@ -105,7 +108,7 @@ public partial class MainWindow
         };
         File.WriteAllText(path, JsonSerializer.Serialize(project, Json));
         projectPath = path;
-        Status("Project saved to " + path);
+        Status(T("Project saved to {0}", path));
     }
 
     /// <summary>Reads a project back; a file that is not a project leaves the window as it was.</summary>
@@ -119,7 +122,7 @@ public partial class MainWindow
         }
         catch (Exception)
         {
-            Status($"{Path.GetFileName(path)} is not a project file.");
+            Status(T("{0} is not a project file.", Path.GetFileName(path)));
             return false;
         }
         mediaDir = p.EmbeddedImages?.Count > 0 ? Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + "_media") : Path.GetDirectoryName(p.SourceFile ?? path);
@@ -149,7 +152,7 @@ public partial class MainWindow
         FillScanList();
         Ctl<MenuItem>("MnuExportDxf").IsEnabled = true;
         Ctl<Border>("HelpOverlay").IsVisible = false;
-        Status($"Project {Path.GetFileName(path)}: {sets.Length - 1} scans");
+        Status(T("Project {0}: {1} scans", Path.GetFileName(path), sets.Length - 1));
         return true;
     }
 
@@ -215,7 +218,7 @@ public partial class MainWindow
     async void ShowMouseSensitivity()
     {
         var num = new NumericUpDown { Value = (decimal)canvas.zoomr, Minimum = 1.05m, Maximum = 3m, Increment = 0.05m, FormatString = "F2", Width = 160 };
-        if (await Dialog("Mouse Sensitivity", new TextBlock { Text = "Zoom step" }, num))
+        if (await Dialog(T("Mouse Sensitivity"), new TextBlock { Text = T("Zoom step") }, num))
             canvas.zoomr = (float)(num.Value ?? 1.3m);
     }
 
@@ -223,8 +226,8 @@ public partial class MainWindow
     async Task<bool> Dialog(string title, params Control[] content)
     {
         bool ok = false;
-        var okButton = new Button { Content = "OK", IsDefault = true };
-        var cancel = new Button { Content = "Cancel", IsCancel = true };
+        var okButton = new Button { Content = T("OK"), IsDefault = true };
+        var cancel = new Button { Content = T("Cancel"), IsCancel = true };
         var panel = new StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 8 };
         panel.Children.AddRange(content);
         panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { okButton, cancel } });
@@ -238,7 +241,7 @@ public partial class MainWindow
     void Message(string title, string text)
     {
         Status(text.Replace('\n', ' '));
-        var close = new Button { Content = "OK", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
+        var close = new Button { Content = T("OK"), IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
         var dlg = new Window
         {
             Title = title, SizeToContent = SizeToContent.WidthAndHeight, CanResize = false,
@@ -266,36 +269,63 @@ public partial class MainWindow
         try { info = await UpdateService.FetchAsync(); }
         catch (Exception)
         {
-            if (!quiet) Message("Check for Updates", "The update check failed.");
+            if (!quiet) Message(T("Check for Updates"), T("The update check failed."));
             return;
         }
         if (!UpdateService.IsNewer(info))
         {
-            if (!quiet) Message("Check for Updates", $"2dScanner {UpdateService.CurrentVersion} is up to date.");
+            if (!quiet) Message(T("Check for Updates"), T("2dScanner {0} is up to date.", UpdateService.CurrentVersion));
             return;
         }
         var notes = info.ReleaseNotes.GetValueOrDefault(language) ?? info.ReleaseNotes.GetValueOrDefault("en") ?? "";
-        Status($"Version {info.Version} is available.");
+        Status(T("Version {0} is available.", info.Version));
         var bar = new ProgressBar { Minimum = 0, Maximum = 1, IsVisible = false };
         var result = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        var download = new Button { Content = "Download" };
+        var download = new Button { Content = T("Download") };
         download.Click += async (_, _) =>
         {
             download.IsEnabled = false;
             bar.IsVisible = true;
-            try { result.Text = "Downloaded to " + await UpdateService.DownloadDmgAsync(new Progress<double>(v => bar.Value = v)); }
-            catch (Exception) { result.Text = "The download failed."; }
+            try { result.Text = T("Downloaded to {0}", await UpdateService.DownloadDmgAsync(new Progress<double>(v => bar.Value = v))); }
+            catch (Exception) { result.Text = T("The download failed."); }
             Status(result.Text);
         };
-        await Dialog("Update", new TextBlock { Text = $"Version {info.Version} is available." },
+        await Dialog(T("Check for Updates"), new TextBlock { Text = T("Version {0} is available.", info.Version) },
             new TextBlock { Text = notes, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 420 }, download, bar, result);
     }
 
     static readonly string[] Languages = { "en", "fr", "it", "de", "el", "es" };
 
+    // The texts of every language, by their English text (Assets/lang.json).
+    static readonly Dictionary<string, Dictionary<string, string>> Texts = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(
+        AssetLoader.Open(new Uri("avares://Velretix.App/Assets/lang.json")));
+    readonly Dictionary<object, string> englishText = new();
+
+    /// <summary>A text in the current language, formatted with args; English where it has none.</summary>
+    string T(string key, params object[] args)
+    {
+        var text = Texts.TryGetValue(key, out var t) ? t.GetValueOrDefault(language) ?? t.GetValueOrDefault("en") ?? key : key;
+        return args.Length > 0 ? string.Format(text, args) : text;
+    }
+
+    /// <summary>Switches every text of the window, its menus and the canvas menus to a language.</summary>
     void SetLanguage(string code)
     {
         language = Languages.Contains(code) ? code : "en";
+        foreach (var c in this.GetLogicalDescendants().Concat(setMenu.GetLogicalDescendants()).Concat(toolsMenu.GetLogicalDescendants()))
+        {
+            // Only texts that the data file knows are turned; scan names, paths and values stay.
+            string English(string now) => englishText.TryGetValue(c, out var en) ? en : Texts.ContainsKey(now ?? "") ? englishText[c] = now : null;
+            switch (c)
+            {
+                case HeaderedSelectingItemsControl h when English(h.Header as string) is { } en: h.Header = T(en); break;
+                case HeaderedContentControl h when English(h.Header as string) is { } en: h.Header = T(en); break;
+                case ContentControl cc when English(cc.Content as string) is { } en: cc.Content = T(en); break;
+                case TextBlock tb when English(tb.Text) is { } en: tb.Text = T(en); break;
+            }
+        }
+        Ctl<SelectableTextBlock>("TxtStartHelp").Text = T("StartHelp");
+        Ctl<TextBlock>("LblUnits").Text = T("Units") + " : " + units;
         var item = Ctl<MenuItem>("MnuLang" + char.ToUpper(language[0]) + language[1]);
         Mark(Ctl<MenuItem>("MnuLanguage"), (string)item.Header);
     }
