@@ -34,6 +34,14 @@ public class WindowTests
         return w;
     }
 
+    // The example session in a folder of its own, to import or delete.
+    static string CopyOfRoom()
+    {
+        var copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, "copy.txt");
+        File.Copy(CoreTests.RoomFile, copy);
+        return copy;
+    }
+
     internal static T Ctl<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
     internal static ScanCanvas Canvas(Window w) => Ctl<ScanCanvas>(w, "Canvas");
     internal static void Click(Window w, string name) => Ctl<Control>(w, name).RaiseEvent(new RoutedEventArgs(name.StartsWith("Mnu") ? MenuItem.ClickEvent : Button.ClickEvent));
@@ -80,8 +88,7 @@ public class WindowTests
     public void ImportAppendsScansAndAMissingRecentFileIsDropped()
     {
         var w = Open();
-        var copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, "copy.txt");
-        File.Copy(CoreTests.RoomFile, copy);
+        var copy = CopyOfRoom();
         Assert.True(w.OpenTxt(copy, true));
 
         Assert.Equal(new[] { "Scan 1", "Scan 2", "Scan 3", "Scan 4" }, Canvas(w).Sets.Skip(1).Select(s => s.name));
@@ -129,8 +136,7 @@ public class WindowTests
     public void ScanListSelectsAddsRangesAndRotationTurnsTheSelectedScans()
     {
         var w = Open();
-        var copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, "copy.txt");
-        File.Copy(CoreTests.RoomFile, copy);
+        var copy = CopyOfRoom();
         w.OpenTxt(copy, true);
         var c = Canvas(w);
 

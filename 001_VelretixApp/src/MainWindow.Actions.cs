@@ -101,8 +101,7 @@ public partial class MainWindow : Window
             MarkScanRows();
         };
         InitEditing();
-        SetUnits("mm");
-        FillRecentMenu();
+        // Applies the saved settings (or the defaults): units, recent files, language.
         InitProject();
     }
 
@@ -296,8 +295,9 @@ public partial class MainWindow : Window
     void MarkScanRows()
     {
         var rows = Ctl<StackPanel>("ScanList").Children;
+        var selected = SelectedScans().ToHashSet();
         for (int i = 0; i < rows.Count; i++)
-            ((Panel)rows[i]).Background = SelectedScans().Contains(i + 1) ? Brushes.LightSkyBlue : Brushes.Transparent;
+            ((Panel)rows[i]).Background = selected.Contains(i + 1) ? Brushes.LightSkyBlue : Brushes.Transparent;
     }
 
     void AddRecent(string path)
@@ -375,32 +375,12 @@ public partial class MainWindow : Window
         var signal = new CheckBox { Content = T("Skip signal"), IsChecked = o.SkipSignalExport };
         var unit = new ComboBox { ItemsSource = DxfUnits, SelectedItem = DxfUnits.Contains(o.DefaultUnit) ? o.DefaultUnit : "mm", Width = 160 };
         var mode = new ComboBox { ItemsSource = PointModes, SelectedIndex = o.ExportPointsAs - 1, Width = 160 };
-        var ok = new Button { Content = T("OK"), IsDefault = true };
-        var cancel = new Button { Content = T("Cancel"), IsCancel = true };
-        var dlg = new Window
-        {
-            Title = T("DXF Settings"), SizeToContent = SizeToContent.WidthAndHeight, CanResize = false,
-            Content = new StackPanel
-            {
-                Margin = new Avalonia.Thickness(16), Spacing = 8,
-                Children =
-                {
-                    traced, points, signal, new TextBlock { Text = T("Unit") }, unit, new TextBlock { Text = T("Points as") }, mode,
-                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { ok, cancel } },
-                }
-            }
-        };
-        ok.Click += (_, _) =>
-        {
+        if (await Dialog(T("DXF Settings"), traced, points, signal, new TextBlock { Text = T("Unit") }, unit, new TextBlock { Text = T("Points as") }, mode))
             SaveDxfSettings(new DXFExportOptions
             {
                 UseByBlockTraced = traced.IsChecked == true, UseByBlockPoints = points.IsChecked == true,
                 SkipSignalExport = signal.IsChecked == true, DefaultUnit = (string)unit.SelectedItem,
                 ExportPointsAs = mode.SelectedIndex + 1,
             });
-            dlg.Close();
-        };
-        cancel.Click += (_, _) => dlg.Close();
-        await dlg.ShowDialog(this);
     }
 }

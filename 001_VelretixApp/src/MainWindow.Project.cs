@@ -51,11 +51,10 @@ public partial class MainWindow
             if (!await Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(SettingsFolder))) Status(SettingsFolder);
         };
         Ctl<MenuItem>("MnuMouseSens").Click += (_, _) => ShowMouseSensitivity();
-        var modes = new[] { "MnuScrollAuto", "MnuScrollMouse", "MnuScrollPad" };
-        for (int i = 0; i < modes.Length; i++)
+        for (int i = 0; i < ScrollItems.Length; i++)
         {
             int mode = i;
-            Ctl<MenuItem>(modes[i]).Click += (_, _) => SetScrollMode(mode);
+            Ctl<MenuItem>(ScrollItems[i]).Click += (_, _) => SetScrollMode(mode);
         }
         Ctl<MenuItem>("MnuHelpContents").Click += (_, _) => Open(UpdateService.BaseUrl + "/help/");
         Ctl<Button>("BtnHelpWeb").Click += (_, _) => Open(UpdateService.BaseUrl + "/help/");
@@ -209,10 +208,13 @@ public partial class MainWindow
         try { WriteSettings(s); } catch (IOException) { }
     }
 
+    // The Scroll / Trackpad items for ScanCanvas.ScrollMode 0, 1, 2.
+    static readonly string[] ScrollItems = { "MnuScrollAuto", "MnuScrollMouse", "MnuScrollPad" };
+
     void SetScrollMode(int mode)
     {
         canvas.ScrollMode = mode;
-        Mark(Ctl<MenuItem>("MnuScrollMode"), (string)Ctl<MenuItem>(new[] { "MnuScrollAuto", "MnuScrollMouse", "MnuScrollPad" }[Math.Clamp(mode, 0, 2)]).Header);
+        Mark(Ctl<MenuItem>("MnuScrollMode"), (string)Ctl<MenuItem>(ScrollItems[Math.Clamp(mode, 0, 2)]).Header);
     }
 
     async void ShowMouseSensitivity()
