@@ -173,9 +173,7 @@ public partial class MainWindow : Window
             canvas.Thumbs = new();
             canvas.ManualDims = Array.Empty<StDimension>();
             canvas.ManualAngleDims = Array.Empty<StAngleDimension>();
-            Ctl<Panel>("MovePerpPanel").IsVisible = false;
-            Ctl<Button>("BtnLineX").IsEnabled = Ctl<Button>("BtnLineY").IsEnabled = false;
-            ClearUndo();
+            NewDocument();
         }
         sets = read;
         vertical = vert;

@@ -95,11 +95,15 @@ public partial class MainWindow
         UndoMenus();
     }
 
-    void ClearUndo()
+    /// <summary>A new document: no undo steps and no picked line.</summary>
+    void NewDocument()
     {
         undo.Clear();
         redo.Clear();
         UndoMenus();
+        picked = ScanCanvas.InvalidLine();
+        Ctl<Panel>("MovePerpPanel").IsVisible = false;
+        Ctl<Button>("BtnLineX").IsEnabled = Ctl<Button>("BtnLineY").IsEnabled = false;
     }
 
     void UndoMenus()

@@ -144,7 +144,7 @@ public partial class MainWindow
         canvas.SelectedSetIndices?.Clear();
         canvas.Thumbs = new();
         EndTool();
-        ClearUndo();
+        NewDocument();
         Recompute();
         LoadThumbs(mediaDir);
         canvas.Zoom = p.Zoom; canvas.Ax = p.Ax; canvas.Ay = p.Ay;
