@@ -40,7 +40,9 @@ public class EditingTests
         Assert.InRange(selected, 10, 100);
         Assert.Equal($"{selected} points selected", Ctl<TextBlock>(w, "TxtStatus").Text);
 
-        Canvas(w).ProcessKey(Key.Delete);
+        // Delete reaches the canvas with the focus elsewhere.
+        Ctl<CheckBox>(w, "Chk1").Focus();
+        w.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
 
         Assert.Equal(before - selected, Points(w));
         Assert.True(Ctl<MenuItem>(w, "MnuUndo").IsEnabled);
@@ -78,6 +80,10 @@ public class EditingTests
     {
         var w = Open();
         Pick((MenuItem)w.toolsMenu.Items[3]!);
+        int before = Points(w);
+        // A click with a little jitter is no box.
+        Drag(w, MouseButton.Left, At(w, 3000, 2000), At(w, 3000, 2000) + new Point(2, 2));
+        Assert.Equal(before, Points(w));
         Drag(w, MouseButton.Left, At(w, 6040, -40), At(w, 3000, 2000));
 
         Assert.All(Canvas(w).Sets.Skip(1).SelectMany(s => s.pc!), p => Assert.True(p.X >= 3000 && p.Y <= 2000));
@@ -112,8 +118,12 @@ public class EditingTests
         Ctl<NumericUpDown>(w, "NumPerp").Value = 50; // cm, across a line along X
         Assert.Equal(500, Math.Abs(c.Sets[1].mvy - y), 1);
         Assert.Equal(x, c.Sets[1].mvx, 1);
-        w.Undo();
+        // Ctrl+Z in the number box is the window's Undo, and it drops the picked line.
+        Ctl<NumericUpDown>(w, "NumPerp").Focus();
+        w.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
         Assert.Equal(y, c.Sets[1].mvy);
+        Assert.False(Ctl<StackPanel>(w, "MovePerpPanel").IsVisible);
+        Assert.False(Ctl<Button>(w, "BtnLineX").IsEnabled);
     }
 
     [AvaloniaFact]

@@ -28,13 +28,14 @@ public class ProjectTests
         var (zoom, points) = (c.Zoom, c.Sets[1].pc!.Select(p => (p.X, p.Y)).ToArray());
 
         var other = Open();
+        Click(other, "MnuUnitM");
         Assert.True(other.LoadProject(project));
 
         var o = Canvas(other);
         Assert.Equal(3, o.Sets.Length);
         Assert.Equal(127f, o.Sets[1].th);
         Assert.Equal(points, o.Sets[1].pc!.Select(p => (p.X, p.Y)));
-        Assert.Equal("250.0", Assert.Single(o.ManualDims).text);
+        Assert.Equal("2.500", Assert.Single(o.ManualDims).text);
         Assert.Equal(zoom, o.Zoom);
         Assert.True(File.Exists(Path.Combine(dir, "p_media", "photo1.jpg")));
         Assert.Equal(new[] { "Door", "Photo", "" }, o.Sets[2].notes!.Select(n => n.t[0]));
@@ -96,6 +97,9 @@ public class ProjectTests
         Click(w, "MnuLangEn");
         Assert.Equal("_File", Ctl<MenuItem>(w, "MnuFileRoot").Header);
         Assert.Equal(english, Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text);
+        // The layout's Greek texts and tool tips have their English too.
+        Assert.Equal("Apply / Recompute", Ctl<Button>(w, "BtnApply").Content);
+        Assert.StartsWith("As if Ctrl", (string)ToolTip.GetTip(Ctl<Control>(w, "BtnSelMulti"))!);
     }
 
     [AvaloniaFact]

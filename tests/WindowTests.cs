@@ -55,7 +55,8 @@ public class WindowTests
         Assert.True(Ctl<Border>(w, "HelpOverlay").IsVisible);
         Assert.False(string.IsNullOrEmpty(Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text));
 
-        Assert.True(w.OpenTxt(CoreTests.RoomFile));
+        // Import with nothing open opens the file, its units too.
+        Assert.True(w.OpenTxt(CoreTests.RoomFile, true));
 
         Assert.Equal(3, Canvas(w).Sets.Length);
         Assert.Equal(4, Canvas(w).Sets[1].LinesC!.Length);
@@ -158,6 +159,12 @@ public class WindowTests
         Assert.Equal(2000 - (before.Y - 1500), after.X, 0.5);
         Assert.Equal(1500 + (before.X - 2000), after.Y, 0.5);
         Assert.Equal(37f, c.Sets[1].th);
+
+        // A Ctrl click on a scan on the canvas adds it, as on its row.
+        var at = c.TranslatePoint(c.WorldToScreen(c.Sets[1].mvx, c.Sets[1].mvy), w)!.Value;
+        w.MouseDown(at, MouseButton.Left, RawInputModifiers.Control);
+        w.MouseUp(at, MouseButton.Left, RawInputModifiers.Control);
+        Assert.Equal(new[] { 1, 2 }, c.SelectedSetIndices.Order());
     }
 
     [AvaloniaFact]

@@ -6,10 +6,8 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Velretix.Core;
 
@@ -48,6 +46,7 @@ public partial class MainWindow : Window
     string txtPath;
     string units = "mm";
     int lastScan = -1;
+    bool leftRelease;                // the last button released was the left one
     readonly List<string> recentFiles = new();
 
     public MainWindow()
@@ -55,7 +54,7 @@ public partial class MainWindow : Window
         InitializeComponent(null, this);
         canvas = Ctl<ScanCanvas>("Canvas");
 
-                Ctl<Button>("BtnHelpClose").Click += (_, _) => Ctl<Border>("HelpOverlay").IsVisible = false;
+        Ctl<Button>("BtnHelpClose").Click += (_, _) => Ctl<Border>("HelpOverlay").IsVisible = false;
         Ctl<MenuItem>("MnuStartHelp").Click += (_, _) => Ctl<Border>("HelpOverlay").IsVisible = true;
 
         Ctl<MenuItem>("MnuOpen").Click += async (_, _) => { if (await PickTxt("Open TXT") is { } p) OpenTxt(p); };
@@ -94,12 +93,9 @@ public partial class MainWindow : Window
         canvas.PropertiesChanged = s => Ctl<TextBox>("TxtProps").Text = s;
         canvas.SelectionChanged = n => Status(T("{0} points selected", n));
         canvas.ImageShownChanged = p => Status(p);
-        canvas.SetSelectedChanged = s =>
-        {
-            (canvas.SelectedSetIndices ??= new HashSet<int>()).Clear();
-            if (s > 0) { canvas.SelectedSetIndices.Add(s); lastScan = s; }
-            MarkScanRows();
-        };
+        // A left click on a scan follows the rules of a click on its row; a right drag or Escape selects one scan or none.
+        canvas.SetSelectedChanged = s => { if (s > 0 && leftRelease) SelectScan(s, canvas.LastClickModifiers); else SelectOnly(s); };
+        AddHandler(PointerReleasedEvent, (_, e) => leftRelease = e.InitialPressMouseButton == MouseButton.Left, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
         InitEditing();
         // Applies the saved settings (or the defaults): units, recent files, language.
         InitProject();
@@ -156,7 +152,8 @@ public partial class MainWindow : Window
             return false;
         }
         string fileUnits = UnitNames.GetValueOrDefault(AppRuntimeState.gbUnitsDivision, "mm");
-        if (append && sets != null)
+        bool add = append && sets != null;
+        if (add)
         {
             ScanPipeline.ApplyUnits(units);
             PushUndo();
@@ -181,7 +178,7 @@ public partial class MainWindow : Window
         canvas.SelectedSetIndex = -1;
         canvas.SelectedSetIndices?.Clear();
         EndTool();
-        if (append) Recompute();
+        if (add) Recompute();
         else SetUnits(fileUnits);
         LoadThumbs(Path.GetDirectoryName(path));
         canvas.ZoomAll();
@@ -288,6 +285,13 @@ public partial class MainWindow : Window
         lastScan = index;
         MarkScanRows();
         canvas.InvalidateVisual();
+    }
+
+    void SelectOnly(int s)
+    {
+        (canvas.SelectedSetIndices ??= new HashSet<int>()).Clear();
+        if (s > 0) { canvas.SelectedSetIndices.Add(s); lastScan = s; }
+        MarkScanRows();
     }
 
     void MarkScanRows()

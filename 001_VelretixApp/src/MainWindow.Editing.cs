@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Velretix.Core;
 
 namespace Velretix.App;
@@ -63,6 +64,8 @@ public partial class MainWindow
             Ctl<NumericUpDown>("NumPerp").Increment = Ctl<NumericUpDown>("NumPar").Increment = e.NewValue ?? 1;
         Ctl<MenuItem>("MnuUndo").Click += (_, _) => Undo();
         Ctl<MenuItem>("MnuRedo").Click += (_, _) => Redo();
+        // Before any control: a number box's own text undo must not take Ctrl+Z.
+        AddHandler(KeyDownEvent, UndoKeys, RoutingStrategies.Tunnel);
     }
 
     static MenuItem Item(string header, Action act)
@@ -72,12 +75,18 @@ public partial class MainWindow
         return mi;
     }
 
-    protected override void OnKeyDown(KeyEventArgs e)
+    void UndoKeys(object sender, KeyEventArgs e)
     {
-        base.OnKeyDown(e);
         if (e.Key != Key.Z || !(e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta))) return;
         if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) Redo(); else Undo();
         e.Handled = true;
+    }
+
+    // The canvas's keys (Delete, T, Escape, Enter) wherever the focus is, but in a text input.
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (!e.Handled && FocusManager?.GetFocusedElement() is not TextBox) e.Handled = canvas.ProcessKey(e.Key);
     }
 
     Snapshot Snap() => new()
@@ -101,6 +110,12 @@ public partial class MainWindow
         undo.Clear();
         redo.Clear();
         UndoMenus();
+        DropPicked();
+    }
+
+    // The picked line belongs to the scans as they were: an undo, a redo or a deleted scan drops it.
+    void DropPicked()
+    {
         picked = ScanCanvas.InvalidLine();
         Ctl<Panel>("MovePerpPanel").IsVisible = false;
         Ctl<Button>("BtnLineX").IsEnabled = Ctl<Button>("BtnLineY").IsEnabled = false;
@@ -126,6 +141,7 @@ public partial class MainWindow
         canvas.SelectedSetIndex = -1;
         canvas.SelectedSetIndices?.Clear();
         EndTool();
+        DropPicked();
         Recompute();
         FillScanList();
         UndoMenus();
@@ -175,6 +191,7 @@ public partial class MainWindow
         canvas.SelectedSetIndex = -1;
         canvas.SelectedSetIndices?.Clear();
         EndTool();
+        DropPicked();
         Recompute();
         FillScanList();
         Status(T("{0} scans deleted.", scans.Count));
@@ -298,7 +315,7 @@ public partial class MainWindow
         pickedX = sets[line.inset].mvx;
         pickedY = sets[line.inset].mvy;
         canvas.SelectedSetIndex = line.inset;
-        canvas.SetSelectedChanged?.Invoke(line.inset);
+        SelectOnly(line.inset);
         Ctl<Button>("BtnLineX").IsEnabled = Ctl<Button>("BtnLineY").IsEnabled = true;
         Ctl<Panel>("MovePerpPanel").IsVisible = true;
         movingScan = true;

@@ -91,7 +91,8 @@ public partial class MainWindow
         var images = new Dictionary<string, string>();
         foreach (var n in sets.Skip(1).Where(s => s.notes != null).SelectMany(s => s.notes))
         {
-            var abs = Path.Combine(mediaDir ?? "", n.file);
+            // each photo from where its thumbnail was loaded (an imported file's own folder)
+            var abs = canvas.Thumbs?.GetValueOrDefault(n.file).abs ?? Path.Combine(mediaDir ?? "", n.file);
             if (n.file != "" && !images.ContainsKey(n.file) && File.Exists(abs)) images[n.file] = Convert.ToBase64String(File.ReadAllBytes(abs));
         }
         var project = new ProjectFile
@@ -140,6 +141,7 @@ public partial class MainWindow
         })).ToArray();
         canvas.ManualDims = p.ManualDims ?? Array.Empty<StDimension>();
         canvas.ManualAngleDims = p.ManualAngleDims ?? Array.Empty<StAngleDimension>();
+        RelabelManualDims();
         canvas.SelectedSetIndex = -1;
         canvas.SelectedSetIndices?.Clear();
         canvas.Thumbs = new();
@@ -317,7 +319,8 @@ public partial class MainWindow
         foreach (var c in this.GetLogicalDescendants().Concat(setMenu.GetLogicalDescendants()).Concat(toolsMenu.GetLogicalDescendants()))
         {
             // Only texts that the data file knows are turned; scan names, paths and values stay.
-            string English(string now) => englishText.TryGetValue(c, out var en) ? en : Texts.ContainsKey(now ?? "") ? englishText[c] = now : null;
+            // A control's tool tip keeps its English under (control, tip).
+            string English(string now, object key = null) => englishText.TryGetValue(key ??= c, out var en) ? en : Texts.ContainsKey(now ?? "") ? englishText[key] = now : null;
             switch (c)
             {
                 case HeaderedSelectingItemsControl h when English(h.Header as string) is { } en: h.Header = T(en); break;
@@ -325,6 +328,7 @@ public partial class MainWindow
                 case ContentControl cc when English(cc.Content as string) is { } en: cc.Content = T(en); break;
                 case TextBlock tb when English(tb.Text) is { } en: tb.Text = T(en); break;
             }
+            if (c is Control ctl && ToolTip.GetTip(ctl) is string tip && English(tip, (c, ToolTip.TipProperty)) is { } enTip) ToolTip.SetTip(ctl, T(enTip));
         }
         Ctl<SelectableTextBlock>("TxtStartHelp").Text = T("StartHelp");
         Ctl<TextBlock>("LblUnits").Text = T("Units") + " : " + units;

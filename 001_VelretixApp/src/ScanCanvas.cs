@@ -634,7 +634,8 @@ namespace Velretix.App
                     double y1 = WorldY(Math.Min(leftclick.Y, LocalMousePosition.Y)), y2 = WorldY(Math.Max(leftclick.Y, LocalMousePosition.Y));
                     CropX1 = (float)Math.Min(x1, x2); CropX2 = (float)Math.Max(x1, x2);
                     CropY1 = (float)Math.Min(y1, y2); CropY2 = (float)Math.Max(y1, y2);
-                    HasCrop = true;
+                    // a move that the release counts as a click draws no box
+                    HasCrop = Math.Abs(leftclick.X - LocalMousePosition.X) > 7 || Math.Abs(leftclick.Y - LocalMousePosition.Y) > 7;
                 }
                 InvalidateVisual();
             }
