@@ -138,13 +138,19 @@ public partial class MainWindow
         sets = canvas.Sets = s.Sets;
         canvas.ManualDims = s.MDims;
         canvas.ManualAngleDims = s.MAngles;
+        ScansReplaced();
+        UndoMenus();
+    }
+
+    // The scans were replaced: no selection, tool or picked line is left from the old ones.
+    void ScansReplaced()
+    {
         canvas.SelectedSetIndex = -1;
         canvas.SelectedSetIndices?.Clear();
         EndTool();
         DropPicked();
         Recompute();
         FillScanList();
-        UndoMenus();
     }
 
     void EditSelectedScans(Action<int> edit)
@@ -188,12 +194,7 @@ public partial class MainWindow
         if (sets == null || scans.Count == 0) return;
         PushUndo();
         sets = canvas.Sets = sets.Where((_, i) => !scans.Contains(i)).ToArray();
-        canvas.SelectedSetIndex = -1;
-        canvas.SelectedSetIndices?.Clear();
-        EndTool();
-        DropPicked();
-        Recompute();
-        FillScanList();
+        ScansReplaced();
         Status(T("{0} scans deleted.", scans.Count));
     }
 
