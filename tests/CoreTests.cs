@@ -132,6 +132,10 @@ public class CoreTests
         Assert.Contains("Scan_1-20261218", dxf);
         Assert.Contains("Door", dxf);
         Assert.DoesNotContain("0\r\nIMAGEDEF\r\n", dxf);
+
+        // A last raw run of one point is a POINT, as one inside the run loop is.
+        sets[1].pr![^1].endofline = true;
+        Assert.DoesNotContain("\r\nCIRCLE\r\n", Dxf2007.GenerateDXF2007(0, 6000, 0, 4000, sets, new DxfExportSettings { ShowRaw = true }, Polylines));
     }
 
     [Fact]

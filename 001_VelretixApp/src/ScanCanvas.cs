@@ -251,8 +251,8 @@ namespace Velretix.App
                     {
                         var S = Sets[n1];
                         if (!S.visible || S.LinesC == null) continue;
-                        // Line 0 is skipped, and only deviations above 2 get a label.
-                        for (int i = 1; i < S.LinesC.Length; i++)
+                        // Only deviations above 2 get a label.
+                        for (int i = 0; i < S.LinesC.Length; i++)
                         {
                             var m = S.LinesC[i];
                             if (m.maxDeviation > 2)

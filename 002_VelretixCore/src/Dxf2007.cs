@@ -449,7 +449,7 @@ namespace Velretix.Core
                     }
                     else if (tptArray.Length - 1 == 0)
                     {
-                        myString += DxfCreateCircle2007(tptArray[0].X, tptArray[0].Y, 10, "2DS_RAW_POINTS", 0);
+                        myString += DXFPoint(tptArray[0].X, tptArray[0].Y, 10, "2DS_RAW_POINTS", 0);
                         if (ui.ShowSignal && !opts.SkipSignalExport)
                             myString += DxfCreateCircle2007(tptArray[0].X, tptArray[0].Y, tptArray[0].Signal / 5f, "2DS_SIGNAL");
                     }
@@ -1264,7 +1264,7 @@ namespace Velretix.Core
                 "20" + NL +
                 MyCstr(-img.yins) + NL +
                 "30" + NL +
-                MyCstr(img.scalefactor, 9) + NL +
+                "0" + NL +
                 "11" + NL +
                 MyCstr(img.scalefactor, 9) + NL +
                 "21" + NL +

@@ -222,7 +222,7 @@ public static class ScanPipeline
                 for (int y = 1; y < sa[x].R.Length; y++)
                 {
                     ref var r = ref sa[x].R[y];
-                    if (r.Pos + 2000 > tem)
+                    if (r.Pos - 2000 > tem)
                     {
                         mirror = true;
                         // mirror values
@@ -915,7 +915,7 @@ public static class ScanPipeline
                     if (can)
                     {
                         float rng = (float)Geometry.Distance(p[iL[arr2].last - 1], p[iL[arr2].last]);
-                        float rng2 = (float)Geometry.Distance(p[iL[1].first], p[iL[1].first + 1]);
+                        float rng2 = (float)Geometry.Distance(p[iL[0].first], p[iL[0].first + 1]);
                         float rng3 = Math.Max(rng, rng2);
                         // A corner more than three times the point spacing away from both ends is
                         // rejected.
@@ -933,7 +933,7 @@ public static class ScanPipeline
                     }
                 }
 
-                for (int co = 1; co <= iL.Length - 1; co++)
+                for (int co = 0; lc > -1 && co <= iL.Length - 1; co++)
                 {
                     iL[co].maxDeviation = -1000;
                     for (int x = iL[co].first; x <= iL[co].last; x++)
@@ -1006,7 +1006,7 @@ public static class ScanPipeline
                             float sfr = (float)Geometry.Distance(l, p[iL[x].last]);
                             float sfr2 = (float)Geometry.Distance(l, p[iL[x + 1].first]);
                             float sfr5 = (float)Geometry.Distance(p[iL[x].last], p[iL[x].last - 1]);
-                            float sfr6 = (float)Geometry.Distance(p[iL[x + 1].first], p[iL[x].first + 1]);
+                            float sfr6 = (float)Geometry.Distance(p[iL[x + 1].first], p[iL[x + 1].first + 1]);
                             float sfr7 = sfr5 + sfr6;
                             float sfr8 = sfr + sfr2;
 
@@ -1083,6 +1083,7 @@ public static class ScanPipeline
                             fp[cr].X = iL[x + 1].x1;
                             fp[cr].Y = iL[x + 1].y1;
                             fp[cr].endofline = p[iL[x + 1].first].endofline;
+                            aonn = true;
                         }
                     }
 
