@@ -52,6 +52,12 @@ public class EditingTests
         w.Redo();
         Assert.Equal(before - selected, Points(w));
         Assert.False(Ctl<MenuItem>(w, "MnuRedo").IsEnabled);
+
+        // A right click picks no point of a hidden scan.
+        Canvas(w).Sets[1].visible = false;
+        var hidden = Canvas(w).Sets[1].pc![0];
+        Drag(w, MouseButton.Right, At(w, hidden.X, hidden.Y), At(w, hidden.X, hidden.Y));
+        Assert.DoesNotContain(Canvas(w).Sets[1].pc!, p => p.selected);
     }
 
     [AvaloniaFact]

@@ -103,11 +103,13 @@ namespace Velretix.App
             // Before layout, or while the control is tiny, fall back to an 800x600 view so the
             // zoom stays sane.
             if (w < 40 || h < 40) { w = 800; h = 600; }
-            // A zero x or y extent divides by zero here, so a single point or a flat line of
-            // points gives an infinite zoom. The margin is 10 px on each side.
+            // A zero extent divides to infinity: a flat line takes the other axis's zoom, and a
+            // single point keeps the zoom and is only centred. The margin is 10 px on each side.
+            var zoom = Zoom;
             Zoom = (float)((w - 20) / (xmax - xmin));
             var zy = (float)((h - 20) / (ymax - ymin));
             if (zy < Zoom) Zoom = zy;
+            if (float.IsInfinity(Zoom)) Zoom = zoom;
             // Ax and Ay centre the box using the unmirrored formula. Because Tx mirrors x about
             // the width, the horizontal centre still lands at w/2.
             Ax = (float)(w / 2 - (xmin + xmax) * Zoom / 2);
@@ -316,13 +318,15 @@ namespace Velretix.App
                     }
                 }
                 // highlightedPoint > 0 hides a hovered point at index 0. Hover search over
-                // corrected points also starts at index 1.
+                // corrected points also starts at index 1; raw points are hovered only when
+                // corrected ones are hidden.
                 if (highlightedPoint > 0 && highlightedset > 0 && highlightedset < Sets.Length)
                 {
                     var s = Sets[highlightedset];
-                    if (s.visible && s.pc != null && highlightedPoint < s.pc.Length)
+                    var arr = ShowRaw && !ShowCorrected ? s.pr : s.pc;
+                    if (s.visible && arr != null && highlightedPoint < arr.Length)
                     {
-                        var p = s.pc[highlightedPoint];
+                        var p = arr[highlightedPoint];
                         context.DrawEllipse(null, PenHighlight, new Point(Tx(p.X), Ty(p.Y)), 5, 5);
                     }
                 }
@@ -846,8 +850,7 @@ namespace Velretix.App
             for (int i = 1; i < Sets.Length; i++)
             {
                 var S = Sets[i];
-                // The visibility check applies only to raw points.
-                if (raw && !S.visible) continue;
+                if (!S.visible) continue;
                 var arr = raw ? S.pr : S.pc;
                 if (arr == null) continue;
                 for (int n2 = 0; n2 < arr.Length; n2++)
