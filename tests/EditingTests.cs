@@ -41,7 +41,7 @@ public class EditingTests
         Assert.Equal($"{selected} points selected", Ctl<TextBlock>(w, "TxtStatus").Text);
 
         // Delete reaches the canvas with the focus elsewhere.
-        Ctl<CheckBox>(w, "Chk1").Focus();
+        Ctl<CheckBox>(w, "ChkRaw").Focus();
         w.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
 
         Assert.Equal(before - selected, Points(w));

@@ -52,19 +52,19 @@ public class ProjectTests
     {
         var w = new MainWindow();
         w.Show();
-        Ctl<CheckBox>(w, "Chk4").IsChecked = true;
+        Ctl<CheckBox>(w, "ChkSignal").IsChecked = true;
         Ctl<NumericUpDown>(w, "NumTraceDist").Value = 40;
         Click(w, "MnuUnitInch");
         Click(w, "MnuScrollPad");
         Click(w, "MnuLangEl");
         Click(w, "MnuSaveSettings");
-        Ctl<CheckBox>(w, "Chk4").IsChecked = false;
+        Ctl<CheckBox>(w, "ChkSignal").IsChecked = false;
         Click(w, "MnuUnitMm");
 
         try
         {
             Click(w, "MnuLoadSettings");
-            Assert.True(Ctl<CheckBox>(w, "Chk4").IsChecked);
+            Assert.True(Ctl<CheckBox>(w, "ChkSignal").IsChecked);
             Assert.Equal("Μονάδες : inch", Ctl<TextBlock>(w, "LblUnits").Text);
 
             var again = new MainWindow();
@@ -83,7 +83,7 @@ public class ProjectTests
         var english = Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text;
         Click(w, "MnuLangEl");
         Assert.Equal("_Αρχείο", Ctl<MenuItem>(w, "MnuFileRoot").Header);
-        Assert.Equal("Ακατέργαστες τιμές", Ctl<CheckBox>(w, "Chk1").Content);
+        Assert.Equal("Ακατέργαστες τιμές", Ctl<CheckBox>(w, "ChkRaw").Content);
         Assert.Equal("Ορατότητα", Ctl<Expander>(w, "ExpVisibility").Header);
         Assert.Equal("Απόκρυψη", ((MenuItem)w.setMenu.Items[0]!).Header);
         Assert.NotEqual(english, Ctl<SelectableTextBlock>(w, "TxtStartHelp").Text);

@@ -107,8 +107,8 @@ public class WindowTests
     public void VisibilityBoxesSetTheCanvasAndApplyRecomputesWithTheFilters()
     {
         var w = Open();
-        Ctl<CheckBox>(w, "Chk1").IsChecked = true;
-        Ctl<CheckBox>(w, "Chk5").IsChecked = false;
+        Ctl<CheckBox>(w, "ChkRaw").IsChecked = true;
+        Ctl<CheckBox>(w, "ChkTraced").IsChecked = false;
         Assert.True(Canvas(w).ShowRaw);
         Assert.False(Canvas(w).ShowTraced);
 
@@ -174,7 +174,7 @@ public class WindowTests
         var dir = Directory.CreateTempSubdirectory().FullName;
         // The app shows whole mm; the export to m keeps its own decimal places.
         Click(w, "MnuUnitMm");
-        Ctl<CheckBox>(w, "Chk7").IsChecked = true;
+        Ctl<CheckBox>(w, "ChkScannerPos").IsChecked = true;
         ((CheckBox)((DockPanel)Ctl<StackPanel>(w, "ScanList").Children[0]).Children[0]).IsChecked = false;
 
         MainWindow.SaveDxfSettings(new DXFExportOptions { DefaultUnit = "mm", ExportPointsAs = 2 });

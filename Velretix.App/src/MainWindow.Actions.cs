@@ -27,11 +27,11 @@ public partial class MainWindow : Window
     // The Visibility boxes and the canvas flag each one sets.
     static readonly (string box, Action<ScanCanvas, bool> set)[] VisibilityBoxes =
     {
-        ("Chk1", (c, v) => c.ShowRaw = v), ("Chk2", (c, v) => c.ShowCorrected = v),
-        ("Chk3", (c, v) => c.ShowPoints = v), ("Chk4", (c, v) => c.ShowSignal = v),
-        ("Chk5", (c, v) => c.ShowTraced = v), ("Chk6", (c, v) => c.ShowMaxDev = v),
-        ("Chk7", (c, v) => c.ShowScannerPos = v), ("Chk8", (c, v) => c.ShowNotes = v),
-        ("Chk9", (c, v) => c.ShowMedia = v), ("ChkDims", (c, v) => c.ShowAutoDims = v),
+        ("ChkRaw", (c, v) => c.ShowRaw = v), ("ChkCorrected", (c, v) => c.ShowCorrected = v),
+        ("ChkPoints", (c, v) => c.ShowPoints = v), ("ChkSignal", (c, v) => c.ShowSignal = v),
+        ("ChkTraced", (c, v) => c.ShowTraced = v), ("ChkMaxDev", (c, v) => c.ShowMaxDev = v),
+        ("ChkScannerPos", (c, v) => c.ShowScannerPos = v), ("ChkNotes", (c, v) => c.ShowNotes = v),
+        ("ChkMedia", (c, v) => c.ShowMedia = v), ("ChkDims", (c, v) => c.ShowAutoDims = v),
         ("ChkManualDims", (c, v) => c.ShowManualDims = v),
     };
 
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             set(canvas, cb.IsChecked == true);
             cb.IsCheckedChanged += (_, _) => { set(canvas, cb.IsChecked == true); canvas.InvalidateVisual(); };
         }
-        canvas.ForcePointsVisible = () => Ctl<CheckBox>("Chk3").IsChecked = true;
+        canvas.ForcePointsVisible = () => Ctl<CheckBox>("ChkPoints").IsChecked = true;
 
         Ctl<Button>("BtnApply").Click += (_, _) => { if (sets != null) PushUndo(); Recompute(); };
         Ctl<Button>("BtnRotM90").Click += (_, _) => RotateSelected(-90);
@@ -346,8 +346,8 @@ public partial class MainWindow : Window
         bool Box(string n) => Ctl<CheckBox>(n).IsChecked == true;
         var ui = new DxfExportSettings
         {
-            ShowRaw = Box("Chk1"), ShowCorrected = Box("Chk2"), ShowSignal = Box("Chk4"), ShowTraced = Box("Chk5"),
-            ShowScannerPos = Box("Chk7"), ShowNotes = Box("Chk8"), ShowMedia = Box("Chk9"),
+            ShowRaw = Box("ChkRaw"), ShowCorrected = Box("ChkCorrected"), ShowSignal = Box("ChkSignal"), ShowTraced = Box("ChkTraced"),
+            ShowScannerPos = Box("ChkScannerPos"), ShowNotes = Box("ChkNotes"), ShowMedia = Box("ChkMedia"),
             AppUnitsDivision = AppRuntimeState.gbUnitsDivision, AppDecimalPlaces = (byte)AppRuntimeState.DecimalPlaces,
             AppUnits = units, MediaBasePath = mediaDir ?? "",
         };

@@ -173,8 +173,8 @@ public partial class MainWindow
     {
         bool Box(string n) => Ctl<CheckBox>(n).IsChecked == true;
         var s = ReadSettings();
-        s.ShowRaw = Box("Chk1"); s.ShowCorrected = Box("Chk2"); s.ShowPoints = Box("Chk3"); s.ShowSignal = Box("Chk4");
-        s.ShowTraced = Box("Chk5"); s.ShowScannerPos = Box("Chk7"); s.ShowNotes = Box("Chk8"); s.ShowMedia = Box("Chk9");
+        s.ShowRaw = Box("ChkRaw"); s.ShowCorrected = Box("ChkCorrected"); s.ShowPoints = Box("ChkPoints"); s.ShowSignal = Box("ChkSignal");
+        s.ShowTraced = Box("ChkTraced"); s.ShowScannerPos = Box("ChkScannerPos"); s.ShowNotes = Box("ChkNotes"); s.ShowMedia = Box("ChkMedia");
         s.IgnoreLowSignal = Box("ChkLowSignal"); s.IgnoreLongShot = Box("ChkLongShot");
         s.SignalLimit = (double)(Ctl<NumericUpDown>("NumSignalLimit").Value ?? 0);
         s.LongShotLimit = (double)(Ctl<NumericUpDown>("NumLongShotLimit").Value ?? 0);
@@ -187,8 +187,8 @@ public partial class MainWindow
     void ApplySettings(UiSettings s)
     {
         void Box(string n, bool v) => Ctl<CheckBox>(n).IsChecked = v;
-        Box("Chk1", s.ShowRaw); Box("Chk2", s.ShowCorrected); Box("Chk3", s.ShowPoints); Box("Chk4", s.ShowSignal);
-        Box("Chk5", s.ShowTraced); Box("Chk7", s.ShowScannerPos); Box("Chk8", s.ShowNotes); Box("Chk9", s.ShowMedia);
+        Box("ChkRaw", s.ShowRaw); Box("ChkCorrected", s.ShowCorrected); Box("ChkPoints", s.ShowPoints); Box("ChkSignal", s.ShowSignal);
+        Box("ChkTraced", s.ShowTraced); Box("ChkScannerPos", s.ShowScannerPos); Box("ChkNotes", s.ShowNotes); Box("ChkMedia", s.ShowMedia);
         Box("ChkLowSignal", s.IgnoreLowSignal); Box("ChkLongShot", s.IgnoreLongShot);
         Ctl<NumericUpDown>("NumSignalLimit").Value = (decimal)s.SignalLimit;
         Ctl<NumericUpDown>("NumLongShotLimit").Value = (decimal)s.LongShotLimit;

@@ -167,15 +167,15 @@ public partial class MainWindow : Window
             Margin = new Thickness(4, 4, 0, 0),
             Children =
             {
-                Named(scope, "Chk1", new CheckBox { Content = "Raw Values" }),
-                Named(scope, "Chk2", new CheckBox { Content = "Corrected with pitch", IsChecked = true }),
-                Named(scope, "Chk3", new CheckBox { Content = "Points", IsChecked = true }),
-                Named(scope, "Chk4", new CheckBox { Content = "Signal Strength" }),
-                Named(scope, "Chk5", new CheckBox { Content = "Traced Lines", IsChecked = true }),
-                Named(scope, "Chk6", new CheckBox { Content = "Max Deviation (mm)" }),
-                Named(scope, "Chk7", new CheckBox { Content = "2Dscanner Position" }),
-                Named(scope, "Chk8", new CheckBox { Content = "Notes" }),
-                Named(scope, "Chk9", new CheckBox { Content = "Media" }),
+                Named(scope, "ChkRaw", new CheckBox { Content = "Raw Values" }),
+                Named(scope, "ChkCorrected", new CheckBox { Content = "Corrected with pitch", IsChecked = true }),
+                Named(scope, "ChkPoints", new CheckBox { Content = "Points", IsChecked = true }),
+                Named(scope, "ChkSignal", new CheckBox { Content = "Signal Strength" }),
+                Named(scope, "ChkTraced", new CheckBox { Content = "Traced Lines", IsChecked = true }),
+                Named(scope, "ChkMaxDev", new CheckBox { Content = "Max Deviation (mm)" }),
+                Named(scope, "ChkScannerPos", new CheckBox { Content = "2Dscanner Position" }),
+                Named(scope, "ChkNotes", new CheckBox { Content = "Notes" }),
+                Named(scope, "ChkMedia", new CheckBox { Content = "Media" }),
                 Named(scope, "ChkDims", new CheckBox { Content = "Automatic Dimensions" }),
                 Named(scope, "ChkManualDims", new CheckBox { Content = "Manual Dimensions" }),
             }
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
                     Spacing = 6,
                     Children =
                     {
-                        Named(scope, "LblLimit1", new TextBlock { Text = "Limit:", VerticalAlignment = VerticalAlignment.Center }),
+                        Named(scope, "LblSignalLimit", new TextBlock { Text = "Limit:", VerticalAlignment = VerticalAlignment.Center }),
                         Named(scope, "NumSignalLimit", new NumericUpDown
                         {
                             Value = 500m,
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
                     Spacing = 6,
                     Children =
                     {
-                        Named(scope, "LblLimit2", new TextBlock { Text = "Limit:", VerticalAlignment = VerticalAlignment.Center }),
+                        Named(scope, "LblLongShotLimit", new TextBlock { Text = "Limit:", VerticalAlignment = VerticalAlignment.Center }),
                         Named(scope, "NumLongShotLimit", new NumericUpDown
                         {
                             Value = 30000m,
