@@ -66,7 +66,7 @@ public class EditingTests
         var w = Open();
         w.SelectScan(2, KeyModifiers.None);
         var colours = (MenuItem)w.setMenu.Items[3]!;
-        Pick((MenuItem)colours.Items.OfType<MenuItem>().Single(i => (string)i.Header! == "Green"));
+        Pick(colours.Items.OfType<MenuItem>().Single(i => (string)i.Header! == "Green"));
         Assert.Equal(unchecked((int)0xFF008000), Canvas(w).Sets[2].colorLines);
         Pick((MenuItem)w.setMenu.Items[0]!);
         Assert.False(Canvas(w).Sets[2].visible);

@@ -793,7 +793,6 @@ namespace Velretix.App
                     if (wX1 > wX2) (wX1, wX2) = (wX2, wX1);
                     if (wY1 > wY2) (wY1, wY2) = (wY2, wY1);
                     ForcePointsVisible?.Invoke();
-                    int toggled = 0;
                     for (int i = 1; i < Sets.Length; i++)
                     {
                         var S = Sets[i];
@@ -811,8 +810,6 @@ namespace Velretix.App
                                 bool sel = !shift;       // shift deselects
                                 S.pr[j].selected = sel;
                                 if (S.pc != null && j < S.pc.Length) S.pc[j].selected = sel;
-                                // toggled is counted only for selections.
-                                if (sel) toggled++;
                             }
                         }
                     }

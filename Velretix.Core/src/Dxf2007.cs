@@ -144,10 +144,7 @@ namespace Velretix.Core
             int colourIndexTracedBall = 256, colourIndexPoints = 256, colourIndexTraced = 256;
             // Fixed handles for the image dictionary and raster variables objects; 171 and 172
             // print as AB and AC in hex.
-            long imgDictHandle, rasterVarsHandle;
-
-            imgDictHandle = 171;
-            rasterVarsHandle = 172;
+            long imgDictHandle = 171, rasterVarsHandle = 172;
             // Restarting the counter makes repeated exports number their handles identically.
             // Since it only counts up from 180, the handles it hands out never collide with AB and
             // AC, and nothing may write a counted handle before this line.
@@ -183,7 +180,7 @@ namespace Velretix.Core
                 // the user settings.
                 case "App":
                     DXFUnitsDivision = ui.AppUnitsDivision;
-                    DXFDecimalPlaces = (byte)ui.AppDecimalPlaces;
+                    DXFDecimalPlaces = ui.AppDecimalPlaces;
                     break;
                 case "inch":
                     // 0.039370078740157 is 1/25.4, the inches in one millimetre.
@@ -320,11 +317,8 @@ namespace Velretix.Core
                     // The scanner origin gets a circle of radius 50 and the set's index as MTEXT
                     // with attachment 5, centred on it; mvx and mvy are used as given, with no
                     // rotation.
-                    myString += DxfCreateCircle2007((float)setsL[sets2dNdx].mvx, (float)setsL[sets2dNdx].mvy, 50, "2DS_ORIGIN");
-                    MyPoint tp = default;
-                    tp.X = (float)setsL[sets2dNdx].mvx;
-                    tp.Y = (float)setsL[sets2dNdx].mvy;
-                    myString += DxfMtext2007(MyCstr(sets2dNdx), tp.X, tp.Y, "2DS_ORIGIN", 80, 0, 5);
+                    myString += DxfCreateCircle2007(setsL[sets2dNdx].mvx, setsL[sets2dNdx].mvy, 50, "2DS_ORIGIN");
+                    myString += DxfMtext2007(MyCstr(sets2dNdx), setsL[sets2dNdx].mvx, setsL[sets2dNdx].mvy, "2DS_ORIGIN", 80, 0, 5);
                 }
 
                 // All corrected-point output depends on pc, so a null pc also suppresses the
@@ -533,7 +527,7 @@ namespace Velretix.Core
                         if (!string.IsNullOrEmpty(nt.hand))
                         {
                             // hand-drawn note: real strokes
-                            foreach (var hs in Geometry.HandWorldStrokes(nt.hand, (float)setsL[sets2dNdx].mvx, (float)setsL[sets2dNdx].mvy, (float)setsL[sets2dNdx].th))
+                            foreach (var hs in Geometry.HandWorldStrokes(nt.hand, setsL[sets2dNdx].mvx, setsL[sets2dNdx].mvy, setsL[sets2dNdx].th))
                                 if (hs.Length >= 2)
                                     myString += DxfLWPolyline2007(hs, "2DS_NOTES", 5);
                         }
@@ -669,8 +663,7 @@ namespace Velretix.Core
             if (images.Count > 0)
             {
                 myString += DxfEOF2007();
-                string val = dxf_ACAD_IMAGE_DICT(imgDictHandle, rasterVarsHandle);
-                myString = myString.Replace("REPLACE_ACAD_IMAGE_DICT_VARS", val);
+                myString = myString.Replace("REPLACE_ACAD_IMAGE_DICT_VARS", dxf_ACAD_IMAGE_DICT(imgDictHandle, rasterVarsHandle));
                 myString = myString.Replace("REPLACE_IMAGES_DEF_REACTOR", DXFImageDefReactor(images, imgDictHandle));
                 myString = myString.Replace("REPLACE_DICTIONARY_AND_RASTERVARIABLES", ImageDictionaryAndRasterVariables(images, imgDictHandle, rasterVarsHandle));
                 myString = myString.Replace("REPLACE_IMAGEDEF", DXFImageDef(images, imgDictHandle));
@@ -1097,7 +1090,7 @@ namespace Velretix.Core
             myString += "100" + NL;
             myString += "AcDbPolyline" + NL;
             myString += "90" + NL;
-            myString += MyCstr((float)(points + 1)) + NL;
+            myString += MyCstr(points + 1) + NL;
             myString += "70" + NL;
             myString += "0" + NL;
             // Group 62 is omitted for 256, leaving ByLayer implicit, while 0 is written out and

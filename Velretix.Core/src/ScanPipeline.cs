@@ -245,14 +245,7 @@ public static class ScanPipeline
                         for (int z = y + 1; z < n; z++)
                         {
                             if (stc[y].Pos > stc[z].Pos)
-                            {
-                                ref var a1 = ref stc[y];
-                                ref var a2 = ref stc[z];
-                                var ta1 = stc[z];
-                                var ta2 = stc[y];
-                                a1 = ta1;
-                                a2 = ta2;
-                            }
+                                (stc[y], stc[z]) = (stc[z], stc[y]);
                         }
 
                     // merge and average overlay values
@@ -308,7 +301,7 @@ public static class ScanPipeline
             sa[x] = st;
         }
 
-        // units set to nm
+        // units set to mm
         if (p)
         {
             // Only when every distance stayed at or below 100: scan offsets, readings and note
@@ -344,8 +337,7 @@ public static class ScanPipeline
     /// <summary>Decode a NOTE session line relative to the scanner position.</summary>
     public static STNotes DecodeNotes(string tninc, float MVX, float MVY, float TH)
     {
-        STNotes ST;
-        ST = default;
+        STNotes ST = default;
         ST.t = new[] { "" };
 
         var list = tninc.Split(',');
@@ -446,8 +438,6 @@ public static class ScanPipeline
             if (st.merged)
                 continue;
 
-            float ptheta = st.th;
-
             if (st.notes is not null)
             {
                 for (int y = 0; y < st.notes.Length; y++)
@@ -475,7 +465,7 @@ public static class ScanPipeline
                     // with no heading.
                     if (st.mvx != 0 || st.mvy != 0 || st.th != 0)
                     {
-                        var ptr2 = Geometry.RotatePoint(ptr, new MyPoint(), ptheta);
+                        var ptr2 = Geometry.RotatePoint(ptr, new MyPoint(), st.th);
                         l.px = ptr2.X + st.mvx;
                         l.py = ptr2.Y + st.mvy;
                     }
@@ -551,13 +541,13 @@ public static class ScanPipeline
                 }
 
                 MyPoint aw, ayt;
-                if (st.mvx != 0 || st.mvy != 0 || ptheta != 0)
+                if (st.mvx != 0 || st.mvy != 0 || st.th != 0)
                 {
                     var ptt = new MyPoint();
-                    ayt = Geometry.RotatePoint(ptr, ptt, ptheta);
+                    ayt = Geometry.RotatePoint(ptr, ptt, st.th);
                     ayt.X += st.mvx;
                     ayt.Y += st.mvy;
-                    aw = Geometry.RotatePoint(ptr2, ptt, ptheta);
+                    aw = Geometry.RotatePoint(ptr2, ptt, st.th);
                     aw.X += st.mvx;
                     aw.Y += st.mvy;
                 }
