@@ -73,7 +73,7 @@ public static class ScanPipeline
         // Slot 0 collects readings that come before the first NEW SCAN line; after the loop it is
         // moved to the last slot, so sets are used from index 1 upward.
         var sa = new List<SetsOfData> { default };
-        bool p = true;
+        bool inMetres = true;
         verticalScan = false;
 
         var cur = sa[0];
@@ -166,7 +166,7 @@ public static class ScanPipeline
                     // One distance above 100 anywhere in the file switches off the later
                     // times-1000 scaling for every set.
                     if (reading.mm > 100)
-                        p = false;
+                        inMetres = false;
                     // Always taken inside this branch, because at least six fields are already
                     // known to exist here.
                     reading.roll = atv.Length - 1 > 2 ? (float)Val(atv[3]) : 0f;
@@ -302,7 +302,7 @@ public static class ScanPipeline
         }
 
         // units set to mm
-        if (p)
+        if (inMetres)
         {
             // Only when every distance stayed at or below 100: scan offsets, readings and note
             // coordinates are multiplied by 1000. Example: 2.5 becomes 2500.
@@ -689,7 +689,7 @@ public static class ScanPipeline
                 int ta = 1;
                 int ts = 0;
                 int nu = p.Length - 1;
-                bool y = false;
+                bool fits = false;
 
                 // ts..ta is a growing window: a point joins the line while the fit stays within
                 // TraceMaxDist, otherwise the window is closed as a line (if it has at least three
@@ -719,26 +719,26 @@ public static class ScanPipeline
                     ta++;
                     MyLine l2 = Geometry.GetLeastSquareLine(p, ts, ta);
 
-                    bool r = false;
+                    bool breaksLine = false;
                     // With adjacent positions, a jump of more than four times the mean residual
                     // (above 1) means the new point does not fit the current line.
                     if (ta - ts >= 3 && p[ta].pos - p[ta - 1].pos < 2)
                     {
                         float sfr = Geometry.AverDistanceFromLine(l, p, ta, ts);
                         if (Geometry.AverDistanceFromLine(l2, p, ta, ts) > 4 * sfr && sfr > 1)
-                            r = true;
+                            breaksLine = true;
                     }
 
                     // A gap longer than 1200 between neighbours always ends the line.
                     if (ta > 1 && Geometry.Distance(p[ta], p[ta - 1]) > 1200)
-                        r = true;
+                        breaksLine = true;
 
                     float so = (float)Geometry.GetDistanceOfpointFromMyLine(p[ta], l);
                     float so2 = (float)Geometry.GetDistanceOfpointFromMyLine(p[ta], l2);
                     float so3 = (float)Geometry.GetDistanceOfpointFromMyLine(p[ts], l);
 
                     if (so > TraceMaxDist)
-                        y = false;
+                        fits = false;
                     else if (so2 < TraceMaxDist)
                     {
                         if (ta - ts == 2)
@@ -746,16 +746,16 @@ public static class ScanPipeline
                             if (Geometry.Distance(p[ta], p[ta - 1]) < Geometry.Distance(p[ts + 1], p[ts]) * 4 &&
                                 (float)Geometry.GetDistanceOfpointFromMyLine(p[ts + 1], l2) < TraceMaxDist)
                             {
-                                y = true;
+                                fits = true;
                             }
                         }
                         else
                         {
-                            y = true;
+                            fits = true;
                         }
                     }
 
-                    if (y && p[ta].pos - p[ta - 1].pos < 250 && !r)
+                    if (fits && p[ta].pos - p[ta - 1].pos < 250 && !breaksLine)
                     {
                         // The start point is dropped when it strays from the fit, so an outlier at
                         // the start cannot bend the whole line.
@@ -865,13 +865,13 @@ public static class ScanPipeline
                 float loc3;
                 float loc4;
 
-                int boor = p.Length - 1;
+                int lastPoint = p.Length - 1;
                 // Two slots more than the point count leave room for the intersections added in
                 // place of end points.
-                fp = new MyPoint[boor + 3];
+                fp = new MyPoint[lastPoint + 3];
                 tas = iL.Length - 1;
 
-                bool ri = false;
+                bool loopClosed = false;
                 arr2 = iL.Length - 1;
                 // When the lines cover the scan from index 0 to near the end, the first and last
                 // lines may close the loop at their intersection. The angles here are in position
@@ -919,7 +919,7 @@ public static class ScanPipeline
                         iL[0].y1 = l.Y;
                         iL[arr2].x2 = l.X;
                         iL[arr2].y2 = l.Y;
-                        ri = true;
+                        loopClosed = true;
                     }
                 }
 
@@ -943,7 +943,7 @@ public static class ScanPipeline
 
                 if (lc > -1)
                 {
-                    bool aonn = false;
+                    bool nextStartWritten = false;
                     cr = iL[0].first - 1;
                     for (int x = 0; x <= cr; x++)
                     {
@@ -963,7 +963,7 @@ public static class ScanPipeline
                     int nm = tas - 1;
                     for (int x = 0; x <= nm; x++)
                     {
-                        if (!aonn)
+                        if (!nextStartWritten)
                         {
                             cr++;
                             fp[cr].X = iL[x].x1;
@@ -978,7 +978,7 @@ public static class ScanPipeline
                         // they are.
                         if (iL[x + 1].first - iL[x].last <= 5)
                         {
-                            aonn = false;
+                            nextStartWritten = false;
                             var l = Geometry.IntersectionOfMylines(iL[x], iL[x + 1]);
                             loc2 = (float)(-Math.Atan2(l.Y - tl.Y, l.X - tl.X) * 180 / Math.PI);
                             if (loc2 < 0)
@@ -1021,7 +1021,7 @@ public static class ScanPipeline
 
                             if (can)
                             {
-                                aonn = true;
+                                nextStartWritten = true;
                                 cr++;
                                 iL[x].x2 = l.X;
                                 iL[x].y2 = l.Y;
@@ -1052,7 +1052,7 @@ public static class ScanPipeline
                                 fp[cr].X = iL[x + 1].x1;
                                 fp[cr].Y = iL[x + 1].y1;
                                 fp[cr].endofline = p[iL[x + 1].first].endofline;
-                                aonn = true;
+                                nextStartWritten = true;
                             }
                         }
                         else
@@ -1073,11 +1073,11 @@ public static class ScanPipeline
                             fp[cr].X = iL[x + 1].x1;
                             fp[cr].Y = iL[x + 1].y1;
                             fp[cr].endofline = p[iL[x + 1].first].endofline;
-                            aonn = true;
+                            nextStartWritten = true;
                         }
                     }
 
-                    if (ri)
+                    if (loopClosed)
                     {
                         cr++;
                         fp[cr].X = iL[arr2].x2;
@@ -1086,7 +1086,7 @@ public static class ScanPipeline
                     }
                     else
                     {
-                        for (int x = iL[arr2].last; x <= boor; x++)
+                        for (int x = iL[arr2].last; x <= lastPoint; x++)
                         {
                             cr++;
                             fp[cr].X = p[x].X;
