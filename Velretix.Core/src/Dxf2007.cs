@@ -129,11 +129,11 @@ namespace Velretix.Core
             string myString = "";
 
             // Coordinates are negated on output, so the extents are flipped as well
-            float minT = -xxmax, minT1 = -yymax, maxT = -xxmin, maxT1 = -yymin;
+            float minX = -xxmax, minY = -yymax, maxX = -xxmin, maxY = -yymin;
 
             // Passing optsOverride skips the settings file entirely. Because output negates
-            // coordinates, the extents are flipped: xxmin 0 and xxmax 1000 give minT -1000 and
-            // maxT 0, so the header centre is -500 times the unit factor, and yymin 0 to yymax
+            // coordinates, the extents are flipped: xxmin 0 and xxmax 1000 give minX -1000 and
+            // maxX 0, so the header centre is -500 times the unit factor, and yymin 0 to yymax
             // 2000 in cm gives a height of 200.
             DXFExportOptions opts = optsOverride ?? LoadDXFSettingsFromFile();
             // Collects every JPEG written into any block, so the OBJECTS section can emit a
@@ -284,9 +284,9 @@ namespace Velretix.Core
             // Header units: "App" resolves to the configured app units.
             myString = DXFHeader2007(layersToDxf,
                 opts.DefaultUnit == "App" ? ui.AppUnits : opts.DefaultUnit,
-                (float)((minT + maxT) / 2f * DXFUnitsDivision),
-                (float)((minT1 + maxT1) / 2f * DXFUnitsDivision),
-                (float)((maxT1 - minT1) * DXFUnitsDivision));
+                (float)((minX + maxX) / 2f * DXFUnitsDivision),
+                (float)((minY + maxY) / 2f * DXFUnitsDivision),
+                (float)((maxY - minY) * DXFUnitsDivision));
 
             // ---- blocks section ----
             for (int sets2dNdx = 1; sets2dNdx <= setsL.Length - 1; sets2dNdx++)
